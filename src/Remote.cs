@@ -4,6 +4,7 @@
  * a WebException, which reaches the caller.
  */
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -12,7 +13,8 @@ using System.Text;
 
 static class Remote
 {
-    public const string Site = "https://hostprogram-release.example";
+    // App.config 의 appSettings "Site" 값(없으면 기본 주소).
+    public static readonly string Site = ConfigurationManager.AppSettings["Site"] ?? "https://hostprogram-release.example";
 
     static HttpWebRequest Req(string rel, int timeoutMs)
     {
