@@ -9,7 +9,7 @@ folder on each request, in the format Manifest.Parse reads:
   - a "file<TAB>sha256<TAB>size<TAB>rel" line for every file under <folder>, rel with backslashes,
     except header.txt and the base/ subfolder;
   - a "base<TAB>sha256<TAB>size<TAB>rel" line for every file under <folder>/base/, rel taken
-    relative to base/ (they are served from base/<rel>).
+    relative to base/ (a rel not found in <folder> is served from base/<rel>).
 """
 import hashlib
 import os
@@ -57,10 +57,10 @@ class Handler(BaseHTTPRequestHandler):
         elif path.startswith(PREFIX):
             parts = [urllib.parse.unquote(p) for p in path[len(PREFIX):].split("/")]
             if not any(p in ("", ".", "..") for p in parts):
-                full = os.path.join(ROOT, *parts)
-                if os.path.isfile(full):
-                    with open(full, "rb") as f:
-                        body = f.read()
+                for full in (os.path.join(ROOT, *parts), os.path.join(ROOT, "base", *parts)):
+                    if body is None and os.path.isfile(full):
+                        with open(full, "rb") as f:
+                            body = f.read()
         if body is None:
             self.send_error(404)
             return
