@@ -94,11 +94,12 @@ public class LauncherTests : IDisposable
         Manifest m = Manifest.Parse(manifest);
         // 새 설치: base 항목은 같은 경로가 없을 때 한 번만 더한다.
         Assert.Equal(new[] { @"Data\A.ini", @"Code\x.dll", @"Data\B.ini" }, m.Diff(Launcher.Root).ConvertAll(f => f[2]));
-        Assert.Equal(new[] { @"Code\x.dll" }, m.Diff(Launcher.Root, false).ConvertAll(f => f[2]));
         // 같은 해시로 기록된 콘텐츠는 해시를 재지 않고 건너뛴다; SystemData.ini가 있으면 base는 없다.
         File.WriteAllText(Path.Combine(Launcher.DataDir(), "update_record.txt"), m.Files[0][0] + "\t" + @"Data\A.ini" + "\r\n");
         Write(@"Data\SystemData.ini", "s");
         Assert.Equal(new[] { @"Code\x.dll" }, m.Diff(Launcher.Root).ConvertAll(f => f[2]));
+        Write(@"Data\A.ini", "a");
+        Assert.Equal(new[] { @"Code\x.dll" }, m.Diff(Launcher.Root, false).ConvertAll(f => f[2]));
     }
 
     [Fact]
@@ -199,7 +200,8 @@ public class LauncherTests : IDisposable
         form.Fetch().Join();
         form.StartClicked().Join();
         Assert.Empty(form.Said);
-        string output = Path.Combine(dir, "inner_out.txt");
+        // 안쪽 프로그램은 받은 경로(Root의 평평한 파일 이름)를 기준 폴더로 쓴다.
+        string output = At("inner_out.txt");
         for (int i = 0; i < 100 && !File.Exists(output); i++) Thread.Sleep(100);
         Assert.StartsWith("--from-launcher", File.ReadAllText(output));
     }
