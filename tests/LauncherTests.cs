@@ -51,7 +51,7 @@ public class LauncherTests : IDisposable
         TcpListener l = new TcpListener(IPAddress.Loopback, 0); l.Start();
         int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
         server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Repo, "stubs", "release_server.py") + "\" \"" + Release + "\" " + port) { UseShellExecute = false });
-        AppDomain.CurrentDomain.ProcessExit += delegate { try { server.Kill(); } catch { } };
+        AppDomain.CurrentDomain.DomainUnload += delegate { try { server.Kill(); } catch { } };
         typeof(Remote).GetField("Site").SetValue(null, "http://127.0.0.1:" + port);
         for (int i = 0; i < 50; i++) { try { Remote.GetText("latest.txt", 1000); return; } catch { Thread.Sleep(100); } }
     }
@@ -170,7 +170,7 @@ public class LauncherTests : IDisposable
         Assert.Contains("Model1=Foo.ini", File.ReadAllText(At(@"Data\ModelData\ModelList.ini")));
         Assert.True(Launcher.LoadRecord().ContainsKey(@"Data\A.ini"));
         Assert.Equal("최신 상태입니다.", form.Status);
-        Assert.False(Directory.Exists(At(".update")) || File.Exists(At(@".update\Data\A.ini")));
+        Assert.False(Directory.Exists(At(".update")));
     }
 
     [Fact]
