@@ -343,7 +343,7 @@ internal static class Launcher
                 File.WriteAllText(listPath, string.Join("\r\n", lines) + "\r\n", enc);
             }
         }
-        catch { }
+        catch { added = 0; }
         return added;
     }
 }
