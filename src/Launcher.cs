@@ -270,15 +270,13 @@ internal static class Launcher
             if (!changed) return;
             StringBuilder sb = new StringBuilder();
             foreach (KeyValuePair<string, string> kv in r) sb.Append(kv.Value).Append('\t').Append(kv.Key).Append("\r\n");
-            new Action<string, string>(delegate(string fileName, string text)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(fileName));
-                // Resets attributes so a hidden or read-only record file can be overwritten.
-                if (File.Exists(fileName)) File.SetAttributes(fileName, FileAttributes.Normal);
-                // UTF-8 without a BOM, in the same hash, tab, path line format that LoadRecord
-                // parses.
-                File.WriteAllText(fileName, text, new UTF8Encoding(false));
-            })(RecordPath(), sb.ToString());
+            string fileName = RecordPath();
+            Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+            // Resets attributes so a hidden or read-only record file can be overwritten.
+            if (File.Exists(fileName)) File.SetAttributes(fileName, FileAttributes.Normal);
+            // UTF-8 without a BOM, in the same hash, tab, path line format that LoadRecord
+            // parses.
+            File.WriteAllText(fileName, sb.ToString(), new UTF8Encoding(false));
         }
         catch { }
     }
